@@ -92,7 +92,8 @@ namespace AFALaunch
       }
       catch (System.SystemException)
       {
-        // Swallow the exception (and kill the app) rather than sending it on
+        // Show the failure, e.g. no acad.exe where the registry points, rather than sending it on
+        MessageBox.Show(Properties.Resources.LaunchFail);
       }
     }
 

@@ -37,8 +37,8 @@ namespace AFALaunch.Tests
       return output;
     }
 
-    // The launcher shows its message box, and after OK exits having started and written nothing
-    void AssertMessageBoxAndNothingStarted()
+    // The launcher shows its message box, and after OK exits having started nothing
+    void AssertMessageBoxAndNothingStarted(bool scriptWritten = false)
     {
       using var launcher = Mono(Launcher);
       using var click = Process.Start("timeout", "60 xdotool search --sync --name ^OK$ mousemove --window %1 5 5 click 1");
@@ -46,7 +46,7 @@ namespace AFALaunch.Tests
       Assert.Equal(0, click.ExitCode);
       Assert.True(launcher.WaitForExit(30000));
       Assert.Equal("", launcher.StandardOutput.ReadToEnd());
-      Assert.False(File.Exists(Script));
+      Assert.Equal(scriptWritten, File.Exists(Script));
     }
 
     [Fact]
@@ -86,6 +86,12 @@ namespace AFALaunch.Tests
       Run(Acad, "/register");
       File.WriteAllText(AppData, "");
       AssertMessageBoxAndNothingStarted();
+
+      // AcadLocation names a folder without acad.exe
+      File.Delete(AppData);
+      string values = Directory.GetFiles(Path.Combine(home, "machine"), "values.xml", SearchOption.AllDirectories)[0];
+      File.WriteAllText(values, File.ReadAllText(values).Replace(Path.GetDirectoryName(Acad), home));
+      AssertMessageBoxAndNothingStarted(true);
     }
   }
 }
