@@ -41,7 +41,7 @@ namespace AFALaunch.Tests
     void AssertMessageBoxAndNothingStarted(bool scriptWritten = false)
     {
       using var launcher = Mono(Launcher);
-      using var click = Process.Start("timeout", "60 xdotool search --sync --name ^OK$ mousemove --window %1 5 5 click 1");
+      using var click = Process.Start("timeout", "60 xdotool search --sync --onlyvisible --name ^OK$ mousemove --window %1 5 5 click 1");
       click.WaitForExit();
       Assert.Equal(0, click.ExitCode);
       Assert.True(launcher.WaitForExit(30000));
