@@ -40,9 +40,9 @@ namespace AFALaunch
           return;
         }
 
-        // Find the current acad.exe under CurrentVersion
-        string autoCADEXE = GetCurrentAutoCADEXE();
-        if (autoCADEXE == null)
+        // Find the current AutoCAD folder under CurrentVersion
+        string autoCADFolder = GetCurrentAutoCADFolder();
+        if (autoCADFolder == null)
         {
           // We didn't find it
           MessageBox.Show(Properties.Resources.LaunchFail);
@@ -83,11 +83,11 @@ namespace AFALaunch
         }
 
         // And now we can finally lauch things!
-        string path = autoCADEXE + "/acad.exe";
+        string path = autoCADFolder + "/acad.exe";
         // WorkingDirectory is the AutoCAD folder so the launched program resolves its own files
         // relative to its install location.
         ProcessStartInfo psi = new ProcessStartInfo(path, CommandLine);
-        psi.WorkingDirectory = autoCADEXE;
+        psi.WorkingDirectory = autoCADFolder;
         Process.Start(psi);
       }
       catch (System.SystemException)
@@ -182,10 +182,10 @@ namespace AFALaunch
     }
 
     /// <summary>
-    /// Get the current AutoCAD EXE from the registry.
+    /// Get the current AutoCAD folder from the registry.
     /// </summary>
     /// <returns>The path or null if it can't be found, or accessed.</returns>
-    static private string GetCurrentAutoCADEXE()
+    static private string GetCurrentAutoCADFolder()
     {
       string CurrentUserRegString = string.Format("{0}\\Software\\Autodesk\\AutoCAD", Registry.CurrentUser);
       object CurVer = Registry.GetValue(CurrentUserRegString, "CurVer", null);
